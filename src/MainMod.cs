@@ -10,6 +10,8 @@ using Il2CppSLZ.Marrow;
 using MelonLoader;
 using System;
 
+[assembly: MelonInfo(typeof(InvisibleHolsters.MainMod), "InvisibleHolsters", InvisibleHolsters.MainMod.Version, null)]
+
 namespace InvisibleHolsters
 {
     public class MainMod : MelonMod

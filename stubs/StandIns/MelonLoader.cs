@@ -158,6 +158,7 @@ namespace MelonLoader
     internal static class ModLoader
     {
         private static readonly List<MelonMod> Mods = new List<MelonMod>();
+        private static double _seconds;
 
         /// <summary>Creates the mod that the assembly's MelonInfo names, patches the assembly and initialises the mod.</summary>
         internal static MelonMod Load(Assembly assembly)
@@ -178,7 +179,8 @@ namespace MelonLoader
 
         internal static void RunFrame(float deltaTime)
         {
-            Time.time += deltaTime;
+            // Summed in double, so that ten frames of 0.1 s make one second exactly.
+            Time.time = (float)(_seconds += deltaTime);
             Time.frameCount++;
             foreach (var mod in Mods) mod.OnUpdate();
             MelonCoroutines.Process();
