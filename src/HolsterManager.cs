@@ -102,6 +102,11 @@ namespace InvisibleHolsters
         /// </summary>
         private static float _lastScanTime = 0f;
         private const float SCAN_INTERVAL = 1.0f;
+        /// <summary>
+        /// True from a hover reveal until the hover ends; the guard leaves the local pouch art's
+        /// scale alone meanwhile.
+        /// </summary>
+        private static bool _localPouchAmmoRevealed;
 
         /// <summary>
         /// Rebuilds every tracker immediately and then schedules three more rebuilds, because rig
@@ -830,12 +835,15 @@ namespace InvisibleHolsters
                                 }
                             }
                         }
-                        for (int i = 0; i < tracker.AmmoPouchArtTransforms.Count; i++)
+                        if (!tracker.IsLocal || !_localPouchAmmoRevealed)
                         {
-                            var pouchTransform = tracker.AmmoPouchArtTransforms[i];
-                            if (pouchTransform != null && pouchTransform.localScale != HiddenScale)
+                            for (int i = 0; i < tracker.AmmoPouchArtTransforms.Count; i++)
                             {
-                                pouchTransform.localScale = HiddenScale;
+                                var pouchTransform = tracker.AmmoPouchArtTransforms[i];
+                                if (pouchTransform != null && pouchTransform.localScale != HiddenScale)
+                                {
+                                    pouchTransform.localScale = HiddenScale;
+                                }
                             }
                         }
                     }
@@ -1115,12 +1123,14 @@ namespace InvisibleHolsters
         {
             if (ModConfig.ShowAmmoOnHover.Value && ModConfig.HideAmmoPouch.Value)
             {
+                _localPouchAmmoRevealed = true;
                 SetLocalPouchAmmoVisible(true);
             }
         }
 
         public static void OnHandHoverEnd()
         {
+            _localPouchAmmoRevealed = false;
             if (ModConfig.ShowAmmoOnHover.Value && ModConfig.HideAmmoPouch.Value)
             {
                 SetLocalPouchAmmoVisible(false);

@@ -79,6 +79,28 @@ namespace InvisibleHolsters
             }
             catch (Exception ex) { MelonLogger.Warning("Error in AmmoReceiver.OnHandGrab postfix: " + ex.Message); }
         }
+
+        [HarmonyPatch("OnHandHoverBegin")]
+        [HarmonyPostfix]
+        public static void OnHandHoverBegin_Postfix(InventoryAmmoReceiver __instance)
+        {
+            try
+            {
+                HolsterManager.OnHandHoverBegin();
+            }
+            catch (Exception ex) { MelonLogger.Warning("Error in AmmoReceiver.OnHandHoverBegin postfix: " + ex.Message); }
+        }
+
+        [HarmonyPatch("OnHandHoverEnd")]
+        [HarmonyPostfix]
+        public static void OnHandHoverEnd_Postfix(InventoryAmmoReceiver __instance)
+        {
+            try
+            {
+                HolsterManager.OnHandHoverEnd();
+            }
+            catch (Exception ex) { MelonLogger.Warning("Error in AmmoReceiver.OnHandHoverEnd postfix: " + ex.Message); }
+        }
     }
 
     [HarmonyPatch(typeof(InventorySlotReceiver))]

@@ -200,5 +200,18 @@ namespace InvisibleHolsters.Tests
         {
             Parts(new GameRun("level; pouch " + method + "; show").Shows().Single(), "hidden", "pouch", "ammo");
         }
+
+        [Theory]
+        [InlineData("true", "shown")]
+        [InlineData("false", "hidden")]
+        public void Show_ammo_on_hover_shows_the_hidden_pouch_ammo_until_the_hover_ends(string setting, string state)
+        {
+            var shows = new GameRun("level; wait 4; menu Holster Hider/Show Ammo On Hover " + setting +
+                "; hover pouch; wait 1; show; unhover pouch; wait 1; show").Shows();
+
+            Parts(shows[0], state, "ammo");
+            Parts(shows[0], "hidden", "pouch");
+            Parts(shows[1], "hidden", "ammo", "pouch");
+        }
     }
 }
