@@ -35,7 +35,7 @@ namespace BoneLib
 
 namespace BoneLib.Notifications
 {
-    public enum NotificationType { Information, Warning, Error, Success }
+    public enum NotificationType { Information, Success }
 
     public class NotificationText
     {

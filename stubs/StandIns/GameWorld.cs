@@ -16,7 +16,7 @@ namespace StandInGame
 {
     public static class GameWorld
     {
-        public const string LocalName = "player";
+        private const string LocalName = "player";
 
         public static RigManager[] Rigs => Object.FindObjectsOfType<RigManager>();
 

@@ -28,7 +28,6 @@ namespace UnityEngine
         /// <summary>Destroys the object with everything under it, at once rather than at the end of the frame.</summary>
         public static void Destroy(Object obj)
         {
-            if (obj is Component component) obj = component.gameObject;
             if (obj is not GameObject go || go.Destroyed) return;
             go.transform.SetParent(null, false);
             foreach (var t in go.GetComponentsInChildren<Transform>(true))
@@ -63,7 +62,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get; }
-        public GameObject gameObject => this;
         public bool activeSelf { get; private set; } = true;
         public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
@@ -78,7 +76,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => Components.OfType<T>().FirstOrDefault();
 
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
 
         /// <summary>Depth first from this object; inactive objects and all under them are skipped unless asked for.</summary>
@@ -116,7 +113,6 @@ namespace UnityEngine
         public Transform transform => gameObject.transform;
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
@@ -238,5 +234,5 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On }
 }
