@@ -106,14 +106,15 @@ namespace MelonLoader
         {
             var entry = new MelonPreferences_Entry<T>(identifier, default_value);
             _entries.Add(entry);
-            LoadFrom(MelonPreferences.ReadFile());
+            LoadFrom(MelonPreferences.ReadFile(), entry);
             return entry;
         }
 
-        internal void LoadFrom(TomlDocument file)
+        /// <summary>Gives the entries named, or all of them, the values saved in the file.</summary>
+        internal void LoadFrom(TomlDocument file, params MelonPreferences_Entry[] entries)
         {
             if (!file.TryGetValue(_identifier, out var value) || value is not TomlTable table) return;
-            foreach (var entry in _entries)
+            foreach (var entry in entries.Length > 0 ? entries : _entries.ToArray())
             {
                 if (table.TryGetValue(entry.Identifier, out var saved)) entry.Load(saved);
             }
