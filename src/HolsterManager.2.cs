@@ -20,6 +20,7 @@ namespace InvisibleHolsters
         private static readonly Dictionary<int, Vector3> _magazineOriginalScales = new();
         private static float _lastScanTime = 0f;
         private const float SCAN_INTERVAL = 1f;
+        private static bool _localPouchAmmoRevealed;
         private class SlotEntry
         {
             public string Name = "";
@@ -124,8 +125,9 @@ namespace InvisibleHolsters
                     bool tracked = false;
                     foreach (RigTracker t in _trackers) { if (t.Rig == rig) { tracked = true; break; } }
                     if (tracked) continue;
+                    int count = _trackers.Count;
                     TrackRig(rig, isLocal: false);
-                    ApplyRigVisibility(_trackers[_trackers.Count - 1]);
+                    if (_trackers.Count > count) ApplyRigVisibility(_trackers[_trackers.Count - 1]);
                 }
             }
             catch { }
@@ -244,7 +246,8 @@ namespace InvisibleHolsters
         {
             slot.CachedHolsterRenderers.Clear();
             if (slot.ArtObject != null) foreach (Renderer r in slot.ArtObject.GetComponentsInChildren<Renderer>(true)) if (r != null) slot.CachedHolsterRenderers.Add(r);
-            if (slot.RootTransform != null) foreach (Renderer r in slot.RootTransform.GetComponentsInChildren<Renderer>(true)) if (r != null && !slot.CachedHolsterRenderers.Contains(r)) slot.CachedHolsterRenderers.Add(r);
+            Transform weapon = slot.SlotReceiver != null && slot.SlotReceiver._slottedWeapon != null && slot.SlotReceiver._slottedWeapon.interactableHost != null && slot.SlotReceiver._slottedWeapon.interactableHost.marrowEntity != null ? slot.SlotReceiver._slottedWeapon.interactableHost.marrowEntity.transform : null;
+            if (slot.RootTransform != null) foreach (Renderer r in slot.RootTransform.GetComponentsInChildren<Renderer>(true)) if (r != null && !slot.CachedHolsterRenderers.Contains(r) && (weapon == null || !r.transform.IsChildOf(weapon))) slot.CachedHolsterRenderers.Add(r);
         }
         public static void ApplyAllVisibility() { foreach (RigTracker t in _trackers) ApplyRigVisibility(t); }
         public static void ApplyHolsterVisibility() { foreach (RigTracker t in _trackers) ApplyRigHolsters(t); }
@@ -359,7 +362,7 @@ namespace InvisibleHolsters
                         for (int k = 0; k < slot.CachedHolsterRenderers.Count; k++) { Renderer r = slot.CachedHolsterRenderers[k]; if (r == null || !r.enabled) continue; if (slottedWeaponTransform != null && r.transform.IsChildOf(slottedWeaponTransform)) continue; r.enabled = false; }
                     }
                 }
-                if (ModConfig.HideAmmoPouch.Value)
+                if (ModConfig.HideAmmoPouch.Value && !(tracker.IsLocal && _localPouchAmmoRevealed))
                 {
                     for (int j = 0; j < tracker.AmmoPouchRenderers.Count; j++) { Renderer r = tracker.AmmoPouchRenderers[j]; if (r == null || !r.enabled) continue; if (IsGrabbedObjectRenderer(r)) continue; r.enabled = false; }
                     for (int j = 0; j < tracker.AmmoPouchArtTransforms.Count; j++) { Transform t = tracker.AmmoPouchArtTransforms[j]; if (t == null) continue; if (t.localScale != Vector3.zero) t.localScale = Vector3.zero; }
@@ -451,10 +454,11 @@ namespace InvisibleHolsters
         }
         public static void OnHandHoverBegin()
         {
-            if (ModConfig.ShowAmmoOnHover.Value && ModConfig.HideAmmoPouch.Value) SetLocalPouchAmmoVisible(true);
+            if (ModConfig.ShowAmmoOnHover.Value && ModConfig.HideAmmoPouch.Value) { _localPouchAmmoRevealed = true; SetLocalPouchAmmoVisible(true); }
         }
         public static void OnHandHoverEnd()
         {
+            _localPouchAmmoRevealed = false;
             if (ModConfig.ShowAmmoOnHover.Value && ModConfig.HideAmmoPouch.Value) SetLocalPouchAmmoVisible(false);
         }
         private static void SetLocalPouchAmmoVisible(bool visible)
@@ -485,8 +489,8 @@ namespace InvisibleHolsters
             }
         }
         private static bool IsMagazineGrabbed(Magazine mag)
-        { if (mag == null) return false; return _grabbedMagazineInstanceIds.Contains(mag.gameObject.GetInstanceID()); }
+        { if (mag == null) return false; if (mag.GetComponentInParent<Hand>() == null) _grabbedMagazineInstanceIds.Remove(mag.gameObject.GetInstanceID()); return _grabbedMagazineInstanceIds.Contains(mag.gameObject.GetInstanceID()); }
         private static bool IsGrabbedObjectRenderer(Renderer r)
-        { if (r == null) return false; foreach (int id in _grabbedMagazineInstanceIds) for (Transform t = r.transform; t != null; t = t.parent) if (t.gameObject.GetInstanceID() == id) return true; return false; }
+        { if (r == null) return false; foreach (int id in _grabbedMagazineInstanceIds) for (Transform t = r.transform; t != null; t = t.parent) if (t.gameObject.GetInstanceID() == id) return t.GetComponentInParent<Hand>() != null; return false; }
     }
 }

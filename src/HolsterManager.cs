@@ -288,10 +288,11 @@ namespace InvisibleHolsters
                     }
                     if (!found)
                     {
+                        int count = _trackers.Count;
                         TrackRig(rig, isLocal: false);
                         // Applies the tracker at the end of the list, which is where TrackRig
-                        // appends a newly built tracker.
-                        ApplyRigVisibility(_trackers[_trackers.Count - 1]);
+                        // appends a newly built tracker; a rig without an inventory adds none.
+                        if (_trackers.Count > count) ApplyRigVisibility(_trackers[_trackers.Count - 1]);
                     }
                 }
             }
@@ -974,8 +975,9 @@ namespace InvisibleHolsters
             {
                 bool inAvatarOrPouch = t.parent.GetComponentInParent<Il2CppSLZ.Marrow.InventoryAmmoReceiver>() != null;
                 // Both the world scale and the parent's own local scale are checked, so a parent
-                // shrunk either directly or through an ancestor triggers the detach.
-                bool parentCollapsed = t.parent.lossyScale.sqrMagnitude < 0.5f || t.parent.localScale.sqrMagnitude < 0.5f;
+                // shrunk either directly or through an ancestor triggers the detach. Only a
+                // near-zero scale counts, so a part that is merely small keeps its children.
+                bool parentCollapsed = t.parent.lossyScale.sqrMagnitude < 0.001f || t.parent.localScale.sqrMagnitude < 0.001f;
                 
                 if (inAvatarOrPouch || parentCollapsed)
                 {
@@ -984,7 +986,7 @@ namespace InvisibleHolsters
                     t.SetParent(null, true);
                 }
             }
-            if (t.localScale.sqrMagnitude < 0.5f) t.localScale = Vector3.one;
+            if (t.localScale.sqrMagnitude < 0.001f) t.localScale = Vector3.one;
             RemoveFromPouchTransforms(t);
 
             // 2. Fix all transforms in child hierarchy
@@ -994,9 +996,9 @@ namespace InvisibleHolsters
                 var child = transforms[i];
                 if (child != null)
                 {
-                    // Any child with sqrMagnitude under 0.5 is set to one, so a child scaled to
-                    // 0.4 on each axis (0.48) is also reset.
-                    if (child.localScale.sqrMagnitude < 0.5f) child.localScale = Vector3.one;
+                    // Only a collapsed child (sqrMagnitude under 0.001, as HiddenScale) is set to
+                    // one; a part modelled small, such as 0.3 on each axis, keeps its scale.
+                    if (child.localScale.sqrMagnitude < 0.001f) child.localScale = Vector3.one;
                 }
             }
 
@@ -1009,7 +1011,7 @@ namespace InvisibleHolsters
                 if (r is LineRenderer || r is TrailRenderer) continue;
 
                 RemoveFromPouchRenderers(r);
-                if (r.transform.localScale.sqrMagnitude < 0.5f) r.transform.localScale = Vector3.one;
+                if (r.transform.localScale.sqrMagnitude < 0.001f) r.transform.localScale = Vector3.one;
                 if (!r.enabled) r.enabled = true;
                 r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.On;
             }

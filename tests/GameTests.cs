@@ -1,10 +1,12 @@
 using System.Collections.Generic;
 using System.Linq;
+using StandInGame;
+using UnityEngine;
 using Xunit;
 
 namespace InvisibleHolsters.Tests
 {
-    /// <summary>The jobs, run through the stand-in game as a player's commands go.</summary>
+    /// <summary>The jobs, run through the stand-in game as a player's commands go, and the rules they rest on.</summary>
     public class GameTests
     {
         private static readonly string[] Slots = Enumerable.Range(0, 6).Select(i => "slot " + i).ToArray();
@@ -189,6 +191,21 @@ namespace InvisibleHolsters.Tests
 
             Assert.All(shows, show => Parts(show, "shown", "left hand holds magazine"));
             Assert.All(shows, show => Parts(show, "hidden", "pouch", "ammo"));
+        }
+
+        [Fact]
+        public void A_magazine_claimed_under_the_hidden_pouch_ammo_art_keeps_its_small_parts_small()
+        {
+            var ammoArt = new GameObject("ammo").transform;
+            ammoArt.localScale = HolsterManager.HiddenScale;
+            var magazine = GameWorld.NewMagazine("magazine", ammoArt);
+            var roundScale = new Vector3(0.3f, 0.3f, 0.3f);
+            magazine._firstCartridgeArt.localScale = roundScale;
+
+            HolsterManager.OnMagazineClaimed(magazine);
+
+            Assert.True(magazine.transform.localScale == Vector3.one);
+            Assert.True(magazine._firstCartridgeArt.localScale == roundScale);
         }
 
         [Theory]
