@@ -21,7 +21,7 @@ namespace InvisibleHolsters
         public override void OnInitializeMelon()
         {
             ModConfig.Initialize();
-            MelonLogger.Msg("[" + "InvisibleHolsters" + "] v" + Version + " loaded. Keeping holsters and ammo pouches functional while hidden!");
+            MelonLogger.Msg("[InvisibleHolsters] v" + Version + " loaded. Keeping holsters and ammo pouches functional while hidden!");
         }
 
         public override void OnLateInitializeMelon()
@@ -38,7 +38,7 @@ namespace InvisibleHolsters
                 Hooking.OnGripAttached += (grip, hand) => HolsterManager.OnGripAttached(grip, hand);
 
                 BoneMenuIntegration.SetupMenu();
-                MelonLogger.Msg("[" + "InvisibleHolsters" + "] BoneMenu integration initialized.");
+                MelonLogger.Msg("[InvisibleHolsters] BoneMenu integration initialized.");
             }
             catch (Exception ex)
             {
