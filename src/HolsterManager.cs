@@ -545,13 +545,13 @@ namespace InvisibleHolsters
                             tracker.BodyLogOriginalScale = logTransform.localScale;
                             if (tracker.BodyLogOriginalScale.sqrMagnitude < 0.001f) tracker.BodyLogOriginalScale = Vector3.one;
 
-                            var r = logTransform.GetComponentsInChildren<Renderer>(true);
-                            foreach (var ren in r)
+                            var renderers = logTransform.GetComponentsInChildren<Renderer>(true);
+                            foreach (var r in renderers)
                             {
                                 // Line and trail renderers under the body log are left alone.
-                                if (ren != null && !(ren is LineRenderer) && !(ren is TrailRenderer))
+                                if (r != null && !(r is LineRenderer) && !(r is TrailRenderer))
                                 {
-                                    tracker.BodyLogRenderers.Add(ren);
+                                    tracker.BodyLogRenderers.Add(r);
                                 }
                             }
                         }
@@ -973,13 +973,13 @@ namespace InvisibleHolsters
             var t = targetGo.transform;
             if (t.parent != null)
             {
-                bool inAvatarOrPouch = t.parent.GetComponentInParent<Il2CppSLZ.Marrow.InventoryAmmoReceiver>() != null;
+                bool inPouch = t.parent.GetComponentInParent<Il2CppSLZ.Marrow.InventoryAmmoReceiver>() != null;
                 // Both the world scale and the parent's own local scale are checked, so a parent
                 // shrunk either directly or through an ancestor triggers the detach. Only a
                 // near-zero scale counts, so a part that is merely small keeps its children.
                 bool parentCollapsed = t.parent.lossyScale.sqrMagnitude < 0.001f || t.parent.localScale.sqrMagnitude < 0.001f;
                 
-                if (inAvatarOrPouch || parentCollapsed)
+                if (inPouch || parentCollapsed)
                 {
                     // Passing true keeps the world position and rotation while the object leaves
                     // the hierarchy.
@@ -1027,8 +1027,8 @@ namespace InvisibleHolsters
             if (hand == null) return;
             try
             {
-                var gunGo = hand.m_CurrentAttachedGO;
-                if (gunGo != null) FixAmmoVisibility(gunGo);
+                var attachedGo = hand.m_CurrentAttachedGO;
+                if (attachedGo != null) FixAmmoVisibility(attachedGo);
 
                 var receiver = hand.AttachedReceiver;
                 if (receiver != null && receiver.gameObject != null) FixAmmoVisibility(receiver.gameObject);
