@@ -1,5 +1,4 @@
 using BoneLib.BoneMenu;
-using InvisibleHolsters;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 

@@ -11,13 +11,11 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppSLZ.Bonelab;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.VRMK;
 using BoneLib;
-using HarmonyLib;
 using MelonLoader;
 using UnityEngine;
 

@@ -5,7 +5,6 @@
  * every entry is null until it has run.
  */
 using BoneLib;
-using BoneLib.Notifications;
 using Il2CppSLZ.Marrow;
 using MelonLoader;
 using System;

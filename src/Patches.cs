@@ -4,13 +4,11 @@
  * applied on top of whatever visual state that method left. Every body sits in a try/catch, so an
  * exception is logged as a warning or dropped and never reaches the game's own call.
  */
-using BoneLib;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.VRMK;
 using MelonLoader;
 using HarmonyLib;
 using System;
-using UnityEngine;
 
 namespace InvisibleHolsters
 {

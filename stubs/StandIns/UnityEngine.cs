@@ -3,7 +3,6 @@
  * GameObjects with components and a transform hierarchy, no rendering. Only the members that are
  * called are here. As in Unity, a destroyed Object compares equal to null.
  */
-using System;
 using System.Collections.Generic;
 using System.Linq;
 
