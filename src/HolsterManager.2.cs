@@ -15,8 +15,8 @@ namespace InvisibleHolsters
 {
     public static class HolsterManager
     {
-        private static readonly System.Collections.Generic.List<RigTracker> _trackers = new();
-        private static readonly System.Collections.Generic.HashSet<int> _grabbedMagazineInstanceIds = new();
+        private static readonly List<RigTracker> _trackers = new();
+        private static readonly HashSet<int> _grabbedMagazineInstanceIds = new();
         private static readonly Dictionary<int, Vector3> _magazineOriginalScales = new();
         private static float _lastScanTime = 0f;
         private const float SCAN_INTERVAL = 1f;
@@ -29,20 +29,20 @@ namespace InvisibleHolsters
             public GameObject ArtObject;
             public Vector3 ArtOriginalScale = Vector3.one;
             public InventorySlotReceiver SlotReceiver;
-            public readonly System.Collections.Generic.List<Renderer> CachedHolsterRenderers = new();
+            public readonly List<Renderer> CachedHolsterRenderers = new();
         }
         private class RigTracker
         {
             public RigManager Rig;
             public bool IsLocal;
-            public readonly System.Collections.Generic.List<SlotEntry> Slots = new();
+            public readonly List<SlotEntry> Slots = new();
             public InventoryAmmoReceiver AmmoReceiver;
-            public readonly System.Collections.Generic.List<Renderer> AmmoPouchRenderers = new();
-            public readonly System.Collections.Generic.List<Transform> AmmoPouchArtTransforms = new();
+            public readonly List<Renderer> AmmoPouchRenderers = new();
+            public readonly List<Transform> AmmoPouchArtTransforms = new();
             public readonly Dictionary<int, Vector3> AmmoPouchOriginalScales = new();
             public PullCordDevice PullCord;
             public GameObject BodyLogObject;
-            public readonly System.Collections.Generic.List<Renderer> BodyLogRenderers = new();
+            public readonly List<Renderer> BodyLogRenderers = new();
             public Vector3 BodyLogOriginalScale = Vector3.one;
         }
         public static void OnLevelLoaded(LevelInfo level)
