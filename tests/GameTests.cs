@@ -6,7 +6,7 @@ using Xunit;
 
 namespace InvisibleHolsters.Tests
 {
-    /// <summary>The jobs, run through the stand-in game as a player's commands go, and the rules they rest on.</summary>
+    /// <summary>What the mod does, run through the stand-in game as a player's commands go, and the rules it rests on.</summary>
     public class GameTests
     {
         private static readonly string[] Slots = Enumerable.Range(0, 6).Select(i => "slot " + i).ToArray();

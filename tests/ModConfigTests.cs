@@ -6,7 +6,7 @@ using Xunit;
 
 namespace InvisibleHolsters.Tests
 {
-    /// <summary>Job 1, in the process: the settings, their defaults, the file, and the bulk setters' rules.</summary>
+    /// <summary>In the process: the settings, their defaults, the file, and the bulk setters' rules.</summary>
     public class ModConfigTests
     {
         private static readonly (string Key, bool Default)[] Defaults =
